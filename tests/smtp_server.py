@@ -24,7 +24,7 @@ class Handler:
     async def handle_DATA(self, server, session, envelope):
         Handler.count += 1
         with open(os.path.join(folder, "%d.eml" % Handler.count), "wb") as f:
-            f.write(b"X-Test: tls=%s auth=%s\r\n" % (str(session.ssl is not None).encode(), str(session.authenticated).encode()))
+            f.write(b"X-Test: tls=%s auth=%s\r\n" % (str(session.ssl is not None).encode(), str(bool(session.authenticated)).encode()))
             f.write(envelope.original_content)
         return "250 OK"
 
