@@ -150,7 +150,6 @@ namespace QuickMailer
 			if (string.IsNullOrWhiteSpace(input))
 				return "''";
 			string result = input;
-			result = result.Replace("\\", "\\\\");
 			result = result.Replace("'", "'\"'\"'");
 			return "'" + result + "'";
 		}

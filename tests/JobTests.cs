@@ -148,10 +148,10 @@ namespace QuickMailer.Tests
 			using (var ssl = new SmtpServer ("ssl", 465))
 			using (var app = new ProgramRun (null, null, Smtp (starttls.Port, "None", "SmtpIgnoreCertificateIssues=1"))) {
 				// Security None still asks for STARTTLS; a username without a password sends no AUTH.
-				Compose (app, "ann@x.org", "It's \"quoted\"", "One");
+				Compose (app, "ann@x.org", "It's \"quoted\" \\o/", "One");
 				app.Send ("action SendClicked:");
 				Assert.StartsWith ("X-Test: tls=True auth=False", starttls.Messages (1) [0]);
-				Assert.Contains ("Subject: It's \"quoted\"\r\n", starttls.Messages (1) [0]);
+				Assert.Contains ("Subject: It's \"quoted\" \\o/\r\n", starttls.Messages (1) [0]);
 				// Auto security is SSL on port 465: that server takes TLS connections only.
 				app.Send ("hotkey", "action SettingsButtonClicked:", "type smtpPassword secret", "type smtpPort 465", "click smtpSecurityType Auto", "action CloseClicked:");
 				Compose (app, "ann@x.org", "Two", "Two");
