@@ -14,7 +14,7 @@ namespace MonoMac.AppKit
 	static class Screen
 	{
 		const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-		// Actions for the main thread, which run before the next input line is read.
+		// [0] actions for the main thread, [1] input lines: actions run first, as on a Mac.
 		static readonly BlockingCollection<object> [] queues = { new BlockingCollection<object> (), new BlockingCollection<object> () };
 		static readonly List<NSWindow> windows = new List<NSWindow> ();
 		static readonly List<NSObject> owners = new List<NSObject> ();
