@@ -167,7 +167,9 @@ namespace QuickMailer.Tests
 			using (var app = new ProgramRun (ProgramRun.HomeWith (Password, "secret"), null, Smtp (server.Port, "StartTls"))) {
 				Compose (app, "ann@x.org", "One", "One");
 				app.Send ("action SendClicked:");
-				Assert.Contains ("X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT", app.WaitFor ("alert: The message could not be sent."));
+				string alert = app.WaitFor ("alert: The message could not be sent.");
+				Assert.Contains ("X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT", alert);
+				Assert.Contains ("CN=localhost", alert);
 				app.Send ("Send Anyway");
 				Assert.Single (server.Messages (1));
 				Compose (app, "ann@x.org", "Two", "Two");

@@ -30,7 +30,9 @@ class Handler:
 
 
 def authenticate(server, session, envelope, mechanism, auth_data):
-    return AuthResult(success=isinstance(auth_data, LoginPassword) and auth_data.login == b"user" and auth_data.password == b"secret")
+    # handled=False: a failed login gets aiosmtpd's 535 answer.
+    return AuthResult(success=isinstance(auth_data, LoginPassword) and auth_data.login == b"user" and auth_data.password == b"secret",
+                      handled=False)
 
 
 options = dict(hostname="127.0.0.1", port=port, authenticator=authenticate, auth_require_tls=False)
