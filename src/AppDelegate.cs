@@ -80,10 +80,7 @@ namespace QuickMailer
 		[Action ("NewClicked:")]
 		void NewClicked (NSObject sender)
 		{
-			if (!Settings.DisableGlobalKeyboardShortcut)
-			{
-				mainWindowController.Show();
-			}
+			mainWindowController.Show();
 		}
 
 		public override void WillTerminate (NSNotification notification)
@@ -106,11 +103,11 @@ namespace QuickMailer
 				alert.InformativeText = "You can change this later in QuickMailers settings.";
 				alert.Buttons [0].Activated += (object a, EventArgs c) => {
 					MailApp.SetStartAtLogin (NSBundle.MainBundle.BundlePath, true);
-					alert.ObjectDidEndEditing (this);
+					NSApplication.SharedApplication.StopModal ();
 				};
 				alert.Buttons [1].Activated += (object a, EventArgs c) => {
 					MailApp.SetStartAtLogin (NSBundle.MainBundle.BundlePath, false);
-					alert.ObjectDidEndEditing (this);
+					NSApplication.SharedApplication.StopModal ();
 				};
 				alert.RunModal ();
 			}

@@ -65,9 +65,8 @@ namespace QuickMailer
 		[Export ("draggingEnded:")]
 		bool DraggingEnded (NSDraggingInfo sender)
 		{
-			// The drop is handed to the controller again when dragging ends, so one drag can be
-			// processed twice.
-			return (WindowController as MainWindowController).PerformDragOperation (sender);
+			// The drop is handled in performDragOperation: alone; a drag let go elsewhere ends here too.
+			return true;
 		}
 
 		[Export ("cancelOperation:")]

@@ -28,6 +28,8 @@ namespace MonoMac.AppKit
 		public static void Init () { }
 		public static void Main (string [] args) => Screen.Run ();
 
+		public void StopModal () => Screen.ModalStopped = true;
+
 		[Export ("terminate:")]
 		public void Terminate (NSObject sender) => Screen.Terminate ();
 	}

@@ -63,8 +63,6 @@ namespace MonoMac.Foundation
 
 		public void InvokeOnMainThread (Action action) => Screen.Invoke (action);
 
-		public void ObjectDidEndEditing (NSObject editor) { }
-
 		public void Dispose ()
 		{
 			lock (objects)

@@ -21,6 +21,7 @@ namespace MonoMac.AppKit
 		static Thread mainThread;
 		internal static readonly List<NSObject> DragDestinations = new List<NSObject> ();
 		internal static NSStatusItem StatusItem;
+		internal static bool ModalStopped;
 
 		internal static NSWindow KeyWindow => windows.LastOrDefault ();
 
@@ -86,12 +87,19 @@ namespace MonoMac.AppKit
 		{
 			var titles = alert.ButtonList.Count == 0 ? new List<string> { "OK" } : alert.ButtonList.Select (b => b.Title).ToList ();
 			Print ("alert: " + alert.MessageText + " | " + alert.InformativeText + " | buttons: " + string.Join (", ", titles));
-			int index;
-			while ((index = titles.IndexOf (NextLine ())) < 0)
-				Print ("press one of: " + string.Join (", ", titles));
-			if (alert.ButtonList.Count > 0)
-				alert.ButtonList [index].Activated?.Invoke (alert.ButtonList [index], EventArgs.Empty);
-			return 1000 + index;
+			while (true) {
+				int index;
+				while ((index = titles.IndexOf (NextLine ())) < 0)
+					Print ("press one of: " + string.Join (", ", titles));
+				// A button given an action of its own no longer closes the alert: only StopModal does.
+				var activated = alert.ButtonList.Count > 0 ? alert.ButtonList [index].Activated : null;
+				if (activated == null)
+					return 1000 + index;
+				ModalStopped = false;
+				activated (alert.ButtonList [index], EventArgs.Empty);
+				if (ModalStopped)
+					return -1000;
+			}
 		}
 
 		internal static void OrderFront (NSWindow window)
@@ -186,11 +194,14 @@ namespace MonoMac.AppKit
 					Click (Outlet (words [1]), rest);
 					break;
 				case "drop":
+				case "drag":
 					var target = DragDestinations.First (d => words [1] == "window" ? d is NSWindow : d is NSView);
 					var files = new NSArray (line.Split (' ').Skip (2).Select (path => (NSObject) new NSString (path)).ToArray ());
 					var info = new NSDraggingInfo { DraggingPasteboard = new NSPasteboard { FileNames = files } };
+					// A drag let go elsewhere ends without performDragOperation:.
 					foreach (var selector in new [] { "draggingEntered:", "performDragOperation:", "draggingEnded:" })
-						Send (target, selector, info);
+						if (words [0] == "drop" || selector != "performDragOperation:")
+							Send (target, selector, info);
 					break;
 				case "key":
 					var view = (NSView) Outlet (words [1]);
