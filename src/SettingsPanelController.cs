@@ -240,8 +240,8 @@ namespace QuickMailer {
 			// This must run before the UseCredentials line. UseSmtp enables the username and
 			// password fields, and UseCredentials then disables them again when auth is None.
 			UseSmtp = Settings.SmtpEnabled;
-			// The credentials block is only active for auth types other than None.
-			UseCredentials = (Settings.SmtpAuthType != Settings.SmtpAuthTypes.None);
+			// The credentials block is only active with SMTP on and an auth type other than None.
+			UseCredentials = Settings.SmtpEnabled && (Settings.SmtpAuthType != Settings.SmtpAuthTypes.None);
 			
 			// This only stores the state. The checkbox look is refreshed only when
 			// toggleCertificateIssues is called.
@@ -552,6 +552,7 @@ namespace QuickMailer {
 			// This runs whether or not the alert was shown. When SMTP is unavailable it forces
 			// both the stored setting and the panel back to mail-app mode.
 			Settings.SmtpEnabled = UseSmtp = SmtpSendingAvailable;
+			UseCredentials = Settings.SmtpEnabled && (Settings.SmtpAuthType != Settings.SmtpAuthTypes.None);
 		}
 
 		private bool SmtpSendingAvailable {
