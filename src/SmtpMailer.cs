@@ -40,6 +40,8 @@ namespace QuickMailer
 			mailsendProcess.StartInfo.RedirectStandardError = true;
 			mailsendProcess.StartInfo.RedirectStandardOutput = true;
 			mailsendProcess.StartInfo.Arguments = GenerateMailsendArguments (email);
+			// mailsend reads the password from its environment, which the process list doesn't show.
+			mailsendProcess.StartInfo.EnvironmentVariables ["SMTP_USER_PASS"] = Settings.SmtpPassword ?? "";
 			mailsendProcess.EnableRaisingEvents = true;
 			string certInfo = "";
 			mailsendProcess.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) {
@@ -49,6 +51,8 @@ namespace QuickMailer
 					certInfo += e.Data + "\n";
 			};
 			mailsendProcess.Exited += delegate(object sender, EventArgs e) {
+				// This waits for the standard output lines still on their way.
+				mailsendProcess.WaitForExit();
 				string error = mailsendProcess.StandardError.ReadToEnd();
 				int numberLocation = error.IndexOf("Certificate verification error:");
 				if (numberLocation != -1) {
@@ -62,20 +66,21 @@ namespace QuickMailer
 						error += "\n(couldn't parse certificate details)";
 					}
 				}
-				if (SendingCompleted != null)
-					nsObject.InvokeOnMainThread(() => { 
+				nsObject.InvokeOnMainThread(() => { 
+					if (SendingCompleted != null)
 						SendingCompleted(mailsendProcess, new SendingCompletedEventArgs { 
 							Success = mailsendProcess.ExitCode == 0,
 							ErrorDescription = error,
 							Email = email
 						});
-						lock (activeSenderLock)
-							activeSenderCount--;
-					});
+					lock (activeSenderLock)
+						activeSenderCount--;
+				});
+				mailsendProcess.Dispose();
 			};
+			mailsendProcess.Start ();
 			lock (activeSenderLock)
 				activeSenderCount++;
-			mailsendProcess.Start ();
 			mailsendProcess.BeginOutputReadLine();
 		}
 
@@ -85,7 +90,7 @@ namespace QuickMailer
 
 			string parameters = "";
 			if (Settings.SmtpAuthType != Settings.SmtpAuthTypes.None && credentialsPresent)
-				parameters += "-pass " + Escape(Settings.SmtpPassword) + " -user " + Escape(Settings.SmtpUsername);
+				parameters += "-user " + Escape(Settings.SmtpUsername);
 
 			parameters += " -v";
 
