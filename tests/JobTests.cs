@@ -61,6 +61,8 @@ namespace QuickMailer.Tests
 				app.WaitFor ("window shown: MainWindow");
 				app.Send ("action SettingsButtonClicked:", "click useGlobalKeyShortcutCheckBox", "action CloseClicked:", "action CloseClicked:", "hotkey");
 				Assert.DoesNotContain ("window shown: MainWindow", app.Sync ());
+				app.Send ("action NewClicked:");
+				app.WaitFor ("window shown: MainWindow");
 			}
 		}
 
@@ -92,7 +94,8 @@ namespace QuickMailer.Tests
 				app.WaitFor ("focus: toField");
 				app.Send ("key messageView backtab");
 				app.WaitFor ("focus: subjectField");
-				app.Send ("drop window " + files [0], "drop status " + files [0] + " " + files [1]);
+				// A drag let go elsewhere adds nothing.
+				app.Send ("drop window " + files [0], "drop status " + files [0] + " " + files [1], "drag window " + app.Library ("c.txt"));
 				var shown = app.Show ();
 				Assert.Contains ("  subjectField: Plans", shown);
 				Assert.Contains ("  messageLabel:  (hidden)", shown);
@@ -132,7 +135,7 @@ namespace QuickMailer.Tests
 				foreach (var to in new [] { "ann@x.org", "bob@x.org" })
 					Assert.Single (messages, message => message.Contains ("\r\nTo: " + to + "\r\n"));
 				foreach (var message in messages) {
-					Assert.StartsWith ("X-Test: tls=True auth=True", message);
+					Assert.StartsWith ("X-Test: tls=True auth=True listed=False", message);
 					Assert.Contains ("From: Me Myself <me@x.org>\r\n", message);
 					Assert.Contains ("X-Mailer: QuickMailer 1.0\r\n", message);
 					Assert.Contains ("filename=\"notes.txt\"", message);
@@ -156,7 +159,7 @@ namespace QuickMailer.Tests
 				app.Send ("hotkey", "action SettingsButtonClicked:", "type smtpPassword secret", "type smtpPort 465", "click smtpSecurityType Auto", "action CloseClicked:");
 				Compose (app, "ann@x.org", "Two", "Two");
 				app.Send ("action SendClicked:");
-				Assert.Contains (" auth=True\r\n", ssl.Messages (1) [0]);
+				Assert.Contains (" auth=True listed=False\r\n", ssl.Messages (1) [0]);
 			}
 		}
 

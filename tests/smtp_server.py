@@ -1,7 +1,9 @@
 #!/usr/bin/env python3
 """SMTP server on 127.0.0.1 for QuickMailer's tests (aiosmtpd): smtp_server.py PORT MODE FOLDER,
 MODE plain, starttls or ssl, with a self-signed certificate and the login user/secret. Each message
-is saved in FOLDER as N.eml, after a line that tells whether TLS and AUTH were used."""
+is saved in FOLDER as N.eml, after a line that tells whether TLS and AUTH were used and whether the
+password stood among a running process's arguments."""
+import glob
 import os
 import ssl
 import subprocess
@@ -18,13 +20,25 @@ context = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
 context.load_cert_chain(cert, key)
 
 
+def listed():
+    found = False
+    for path in glob.glob("/proc/[0-9]*/cmdline"):
+        try:
+            with open(path, "rb") as f:
+                found |= b"secret" in f.read().split(b"\0")
+        except OSError:
+            pass
+    return found
+
+
 class Handler:
     count = 0
 
     async def handle_DATA(self, server, session, envelope):
         Handler.count += 1
         with open(os.path.join(folder, "%d.eml" % Handler.count), "wb") as f:
-            f.write(b"X-Test: tls=%s auth=%s\r\n" % (str(session.ssl is not None).encode(), str(bool(session.authenticated)).encode()))
+            f.write(b"X-Test: tls=%s auth=%s listed=%s\r\n" % (str(session.ssl is not None).encode(), str(bool(session.authenticated)).encode(),
+                                                                str(listed()).encode()))
             f.write(envelope.original_content)
         return "250 OK"
 
